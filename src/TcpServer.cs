@@ -434,4 +434,32 @@ namespace KAT500_Remote
             }
         }
     }
+
+    public class DataAvailableEventArgs
+    {
+        private TcpServerClient _client;
+        private NetworkReader _stream;
+
+        public DataAvailableEventArgs(TcpServerClient client, NetworkReader stream)
+        {
+            this._client = client;
+            this._stream = stream;
+        }
+
+        public TcpServerClient TcpServerClient
+        {
+            get
+            {
+                return this._client;
+            }
+        }
+
+        public NetworkReader Stream
+        {
+            get
+            {
+                return this._stream;
+            }
+        }
+    }
 }
