@@ -45,12 +45,14 @@ namespace KAT500_Remote
         public void SetOverload(Color top, Color bottom, int minValue)
         {
             this.colorOverload = new Color[] { top, bottom };
+            this.colorsChanged = true;
             this.minOverload = minValue;
         }
 
         public void SetWarning(Color top, Color bottom, int minValue)
         {
             this.colorWarning = new Color[] { top, bottom };
+            this.colorsChanged = true;
             this.minWarning = minValue;
         }
 
@@ -184,7 +186,7 @@ namespace KAT500_Remote
 
                             if (fillOnOverload)
                             {
-                                rect.Width = (int)(totalWidth * ((double)this.Value / (double)this.Maximum));
+                                rectOver.Width = (int)(totalWidth * ((double)this.Value / (double)this.Maximum));
                             }
                             else
                             {
