@@ -180,9 +180,9 @@ namespace KAT500_Remote
                         if (this.minOverload > 0 && this.Value > this.minOverload)
                         {
                             reductionFactorOver = (int)((double)totalWidth * (double)this.minOverload / this.Maximum);
-                            // Past overload, the warning band spans exactly from the warning
-                            // offset to the overload offset.
-                            rectWarn.Width = (int)(reductionFactorOver - reductionFactorWarn);
+                            // Past overload, the warning band, when it is on, spans exactly from
+                            // the warning offset to the overload offset.
+                            rectWarn.Width = this.minWarning > 0 ? (int)(reductionFactorOver - reductionFactorWarn) : 0;
 
                             if (fillOnOverload)
                             {
@@ -228,7 +228,16 @@ namespace KAT500_Remote
             int totalHeight = this.Height;
 
             // Rebuilt on every resize and colour change, so bitmap and brushes always match the
-            // current size and colours.
+            // current size and colours. The old ones are disposed first.
+            if (this.offscreen != null)
+            {
+                this.offscreen.Dispose();
+                this.offscreenImage.Dispose();
+                this.brush.Dispose();
+                this.brushWarn.Dispose();
+                this.brushOver.Dispose();
+            }
+
             this.offscreenImage = new Bitmap(totalWidth, totalHeight);
             this.offscreen = Graphics.FromImage(this.offscreenImage);
 

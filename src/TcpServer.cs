@@ -107,6 +107,8 @@ namespace KAT500_Remote
                 }
                 catch (Exception)
                 {
+                    this._listener.Stop();
+                    this._listener = null;
                     return false;
                 }
 
@@ -272,6 +274,8 @@ namespace KAT500_Remote
                 }
 
                 this.OnUserOut(client);
+                netStream.Close();
+                client.TcpClient.Close();
             }
         }
 

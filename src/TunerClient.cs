@@ -59,14 +59,20 @@ namespace KAT500_Remote
                 {
                     this.BeginConnect(GetIPv4FromString(host), port, new AsyncCallback(AsyncCallbackConnect), this);
                 }
-                catch (System.Exception)
+                catch (System.Exception ex)
                 {
+                    _timeoutObject.Close();
+                    _timeoutObject = null;
+                    OnError(ex.Message);
+                    return false;
                 }
 
                 if (_timeoutObject.WaitOne(TimeSpan.FromSeconds(timeoutSeconds), false))
                 {
                     if (!_isConnectionSuccessful)
                     {
+                        _timeoutObject.Close();
+                        _timeoutObject = null;
                         return false;
                     }
                 }
@@ -77,6 +83,7 @@ namespace KAT500_Remote
 
                 this.Run();
 
+                _timeoutObject.Close();
                 _timeoutObject = null;
                 if (this.Connected != null) this.Connected(this, EventArgs.Empty);
                 return true;
@@ -98,7 +105,7 @@ namespace KAT500_Remote
             }
             catch (System.Exception)
             {
-                return IPAddress.Loopback;
+                throw;
             }
         }
         private void AsyncCallbackConnect(IAsyncResult asyncresult)

@@ -37,6 +37,7 @@ namespace KAT500_Remote
                 tuner.Dropdown += tuner_Dropdown;
                 tuner.Meter += tuner_Meter;
                 _tuner = tuner;
+                return true;
             }
 
             return false;

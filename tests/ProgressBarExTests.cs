@@ -1,4 +1,6 @@
+using System;
 using System.Drawing;
+using System.Reflection;
 using Xunit;
 
 namespace KAT500_Remote.Tests
@@ -44,6 +46,18 @@ namespace KAT500_Remote.Tests
                 bar.SetOverload(Color.Magenta, Color.Magenta, 90);
                 bar.Value = 95;
                 Assert.Equal(Color.Magenta.ToArgb(), ArgbAt(bar, 50));
+            }
+        }
+
+        [Fact]
+        public void ResizeDisposesTheOldBitmap()
+        {
+            using (ProgressBarEx bar = NewBar())
+            {
+                FieldInfo field = typeof(ProgressBarEx).GetField("offscreenImage", BindingFlags.NonPublic | BindingFlags.Instance);
+                Image old = (Image)field.GetValue(bar);
+                bar.Size = new Size(100, 24);
+                Assert.Throws<ArgumentException>(() => old.Width);
             }
         }
 
