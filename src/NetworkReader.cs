@@ -89,7 +89,7 @@ namespace KAT500_Remote
         public int ReadTo(ref byte[] buffer, byte readTo, int msecTimeout)
         {
             List<byte> bytes = new List<byte>();
-            int bytesRead = 0;
+            int idlePasses = 0;
 
             bool keepReading = true;
             int readChar = -1;
@@ -140,14 +140,14 @@ namespace KAT500_Remote
                     {
                         System.Threading.Thread.Sleep(10);
 
-                        // Here bytesRead counts 10 ms idle waits, not bytes. With msecTimeout 100,
-                        // reading stops on the 11th empty pass, after about 110 ms of sleeping.
-                        if (bytesRead >= (msecTimeout / 10))
+                        // With msecTimeout 100, reading stops on the 11th empty pass, after about
+                        // 110 ms of sleeping.
+                        if (idlePasses >= (msecTimeout / 10))
                         {
                             keepReading = false;
                         }
 
-                        bytesRead++;
+                        idlePasses++;
                     }
                 }
             }
