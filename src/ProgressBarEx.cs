@@ -182,7 +182,7 @@ namespace KAT500_Remote
                             reductionFactorOver = (int)((double)totalWidth * (double)this.minOverload / this.Maximum);
                             // Past overload, the warning band, when it is on, spans exactly from
                             // the warning offset to the overload offset.
-                            rectWarn.Width = this.minWarning > 0 ? (int)(reductionFactorOver - reductionFactorWarn) : 0;
+                            rectWarn.Width = this.minWarning > 0 ? reductionFactorOver - reductionFactorWarn : 0;
 
                             if (fillOnOverload)
                             {

@@ -18,7 +18,7 @@ namespace KAT500_Remote
         {
             this.DetectLostClientConnections = true;
             this.DetectLostClientConnectionsInterval = 1000;
-            this.LostConnectionDetectionPacket = new byte[] { (byte)0x0A };
+            this.LostConnectionDetectionPacket = new byte[] { 0x0A };
             this.MaxConnections = 10;
         }
         public void SetLogin(string user, string pass)
