@@ -92,21 +92,14 @@ namespace KAT500_Remote
         }
         private IPAddress GetIPv4FromString(string host)
         {
-            try
+            IPAddress[] addresses = Dns.GetHostAddresses(host);
+            foreach (IPAddress a in addresses)
             {
-                IPAddress[] addresses = Dns.GetHostAddresses(host);
-                foreach (IPAddress a in addresses)
-                {
-                    if (a.AddressFamily == AddressFamily.InterNetwork) return a;
-                }
+                if (a.AddressFamily == AddressFamily.InterNetwork) return a;
+            }
 
-                if (addresses.Length > 0) return addresses[0];
-                return IPAddress.Loopback;
-            }
-            catch (System.Exception)
-            {
-                throw;
-            }
+            if (addresses.Length > 0) return addresses[0];
+            return IPAddress.Loopback;
         }
         private void AsyncCallbackConnect(IAsyncResult asyncresult)
         {
